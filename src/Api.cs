@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Windows;
+
+namespace PridaLia.Desktop;
+
+/// <summary>
+/// Totals for one reporting period. Percentages and hour totals are doubles, so they can hold
+/// fractions, while leave days and the employee count are whole numbers. Rows is exposed read-only.
+/// </summary>
+public record ReportsData(
+    string Period,
+    double AttendancePct,
+    double AbsenteeismPct,
+    double PunctualityPct,
+    int TotalLeaveDays,
+    double TotalWorkedHours,
+    double TotalOtHours,
+    int Employees,
+    IReadOnlyList<ReportRow> Rows);
+
+/// <summary>A pending-approval item of any kind in the admin's inbox.</summary>
+public record ApprovalItem(string Kind, string KindLabel, long Id, string Who, string Detail, string EndpointBase);
+
+/// <summary>An HR announcement (title + body).</summary>
+public record Announcement(long Id, string Title, string Body, string CreatedBy);
+
+/// <summary>An optional holiday, with whether the employee picked it.</summary>
+public record OptionalHoliday(long Id, string Date, string Name, bool Picked);
+
+/// <summary>An employee's remote-work request.</summary>
+public record RemoteRequest(long Id, string Kind, string StartDate, string EndDate, string Status, string Reason);
