@@ -31,3 +31,15 @@ public record OptionalHoliday(long Id, string Date, string Name, bool Picked);
 
 /// <summary>An employee's remote-work request.</summary>
 public record RemoteRequest(long Id, string Kind, string StartDate, string EndDate, string Status, string Reason);
+
+/// <summary>One employee's line in the reports dashboard.</summary>
+public record ReportRow(string Name, int Present, int Absent, int Late, double AvgHours, double Punctuality);
+
+/// <summary>A notification for the user (At is Unix seconds).</summary>
+public record AlertItem(string Kind, string Title, double At, string Status, bool Unread);
+
+/// <summary>An attendance-correction request (requested times are Unix seconds).</summary>
+public record RegularizeRequest(long Id, string WorkDate, double RequestedIn, double RequestedOut, string Status, string Reason);
+
+/// <summary>A leave-encashment request.</summary>
+public record EncashmentRequest(long Id, string LeaveType, double Days, string Status);

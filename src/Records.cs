@@ -31,3 +31,11 @@ public record RosterData(string Start,
                          IReadOnlyList<EmpRef> Employees,
                          IReadOnlyDictionary<string, Dictionary<string, string>> Grid,
                          IReadOnlyDictionary<string, long> Defaults);
+
+/// <summary>
+/// A team month: Cells maps a lowercased email to day-of-month → mark, Off maps it to the days off.
+/// </summary>
+public record TeamMonth(string Month, int DaysInMonth, string First,
+                        IReadOnlyList<EmpRef> Employees,
+                        IReadOnlyDictionary<string, Dictionary<int, string>> Cells,
+                        IReadOnlyDictionary<string, HashSet<int>> Off);

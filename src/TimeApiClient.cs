@@ -398,7 +398,7 @@ public sealed class TimeApiClient
     /// An "off" cell sends off = true and no shift_id, so shiftId is ignored. The cast gives both
     /// branches of the conditional one type.
     /// </summary>
-    public Task SetRosterCellAsync(string email, string date, long shiftId, bool off) =>
+    public Task SetRosterCellAsync(string email, string date, long shiftId, bool off = false) =>
         SendVoidAsync(HttpMethod.Post, "api/roster",
             off ? new { email, date, off = true } : (object)new { email, date, shift_id = shiftId });
 
@@ -669,7 +669,7 @@ public sealed class TimeApiClient
     /// <summary>
     /// reason is sent on approval as well as on rejection.
     /// </summary>
-    public Task DecideApprovalAsync(string endpointBase, long id, bool approve, string reason) =>
+    public Task DecideApprovalAsync(string endpointBase, long id, bool approve, string reason = "") =>
         SendVoidAsync(HttpMethod.Post, endpointBase + (approve ? "/approve" : "/reject"), new { id, reason });
 
     // ---- Push notifications ----

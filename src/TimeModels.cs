@@ -23,3 +23,6 @@ public record Project(string Id, string Name, string Code)
     public string Display => string.IsNullOrEmpty(Code) ? Name : $"{Name} ({Code})";
 }
 public record LeaveBalance(string Type, double Allocation, double Used, double Available);
+
+/// <summary>This month's payslip summary; the slip fields are blank when HasSlip is false.</summary>
+public record Payslip(string Period, bool HasSlip, string SlipNo, double GrossPay, double Deductions, double NetPay, string Status, int WorkedMinutes);
