@@ -7,7 +7,7 @@ namespace PridaLia.Desktop.Tests;
 public class RequestsTests
 {
     /// <summary>A Monday a few weeks ahead, so no request here lands on a week-off or a past day.</summary>
-    private static readonly DateTime Monday = DateTime.Today.AddDays(21 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
+    private static readonly DateTime Monday = Drive.Monday(3);
 
     [Fact]
     public async Task Leave_is_requested_counted_against_the_balance_and_withdrawn()

@@ -42,6 +42,9 @@ public static class Drive
         return Run(vm.RefreshCommand);
     }
 
+    /// <summary>The Monday of the week that is the given number of weeks from this one.</summary>
+    public static DateTime Monday(int weeks) => DateTime.Today.AddDays(7 * weeks - ((int)DateTime.Today.DayOfWeek + 6) % 7);
+
     public static async Task<TimeApiClient> Client(string who)
     {
         var api = new TimeApiClient();
