@@ -219,8 +219,7 @@ namespace TimeServer
                 int working = store.WorkingDays(start, end);
                 double days = working == 0 ? 0 : half ? 0.5 : hours > 0 ? hours / 8 : working;
                 if (days <= 0) throw new ApiError(400, "There are no working days in that range.");
-                double available = type.Allocation - store.Used(u, type.Name);
-                if (days > available) throw new ApiError(400, $"Not enough {type.Name} left: {available} days available.");
+                store.EnsureAvailable(u, type, days);
                 store.Requests.Add(new RequestRow
                 {
                     Id = store.NextId(), Kind = "leave", Email = u.Email, Type = type.Name, Start = start, End = end,
@@ -285,9 +284,9 @@ namespace TimeServer
             app.MapPost("/api/encashments", (HttpContext c, JsonElement b) => Do(c, u =>
             {
                 var type = store.EligibleType(u, b.Str("leave_type"));
-                double days = b.Num("days"), available = type.Allocation - store.Used(u, type.Name);
+                double days = b.Num("days");
                 if (days <= 0) throw new ApiError(400, "Enter the number of days to encash.");
-                if (days > available) throw new ApiError(400, $"Not enough {type.Name} left: {available} days available.");
+                store.EnsureAvailable(u, type, days);
                 store.Requests.Add(new RequestRow { Id = store.NextId(), Kind = "encash", Email = u.Email, Type = type.Name, Days = days });
                 return null;
             }));
@@ -322,9 +321,9 @@ namespace TimeServer
 
         private static void MapWork(WebApplication app, Store store, Runner Do, Func<string, string> NameOf)
         {
-            RequestRow Editable(User u, JsonElement b)
+            RequestRow Editable(User u, DateOnly week)
             {
-                var sheet = store.Sheet(u, ParseDate(b.Str("weekStart"), "week"));
+                var sheet = store.Sheet(u, week);
                 if (sheet.Status is not ("draft" or "rejected")) throw new ApiError(400, $"This week's timesheet is {sheet.Status}.");
                 return sheet;
             }
@@ -344,7 +343,7 @@ namespace TimeServer
             }));
             app.MapPost("/api/timesheet/line", (HttpContext c, JsonElement b) => Do(c, u =>
             {
-                var sheet = Editable(u, b);
+                var sheet = Editable(u, ParseDate(b.Str("weekStart"), "week"));
                 long project = (long)b.Num("projectId");
                 if (!store.Projects.Any(p => p.Id == project)) throw new ApiError(400, "Pick a known project.");
                 double hours = b.Num("hours");
@@ -360,21 +359,20 @@ namespace TimeServer
             app.MapPost("/api/timesheet/line/delete", (HttpContext c, JsonElement b) => Do(c, u =>
             {
                 var line = store.Lines.FirstOrDefault(l => l.Email == u.Email && l.Id == (long)b.Num("id")) ?? throw new ApiError(404, "No such line.");
-                var sheet = store.Sheet(u, line.Week);
-                if (sheet.Status is not ("draft" or "rejected")) throw new ApiError(400, $"This week's timesheet is {sheet.Status}.");
+                Editable(u, line.Week);
                 store.Lines.Remove(line);
                 return null;
             }));
             app.MapPost("/api/timesheet/submit", (HttpContext c, JsonElement b) => Do(c, u =>
             {
-                var sheet = Editable(u, b);
+                var sheet = Editable(u, ParseDate(b.Str("weekStart"), "week"));
                 if (store.SheetHours(sheet) <= 0) throw new ApiError(400, "Add a line before you submit.");
                 sheet.Status = "submitted";
                 return null;
             }));
             app.MapPost("/api/timesheet/copy", (HttpContext c, JsonElement b) => Do(c, u =>
             {
-                var sheet = Editable(u, b);
+                var sheet = Editable(u, ParseDate(b.Str("weekStart"), "week"));
                 var last = store.Lines.Where(l => l.Email == u.Email && l.Week == sheet.Start.AddDays(-7)).ToList();
                 if (last.Count == 0) throw new ApiError(400, "Last week has no lines to copy.");
                 foreach (var l in last)

@@ -145,6 +145,13 @@ public sealed class Store
                     (r.Kind == "leave" && r.Status is "approved" or "pending" || r.Kind == "encash" && r.Status == "approved"))
         .Sum(r => r.Days);
 
+    /// <summary>Refuses more days than the type has left.</summary>
+    public void EnsureAvailable(User u, LeaveTypeRow t, double days)
+    {
+        double available = t.Allocation - Used(u, t.Name);
+        if (days > available) throw new ApiError(400, $"Not enough {t.Name} left: {available} days available.");
+    }
+
     public LeaveTypeRow EligibleType(User u, string? name) =>
         LeaveTypes.FirstOrDefault(t => t.Name == name && Eligible(u, t))
             ?? throw new ApiError(400, $"{name} is not available to you.");
