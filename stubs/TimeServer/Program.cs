@@ -199,7 +199,7 @@ namespace TimeServer
         {
             app.MapGet("/api/leave", (HttpContext c) => Do(c, u => new
             {
-                leave = store.Requests.Where(r => r.Kind == "leave" && r.Email == u.Email).OrderByDescending(r => r.Id)
+                leave = store.Mine(u, "leave")
                     .Select(r => new { id = r.Id, leave_type = r.Type, start_date = Iso(r.Start), end_date = Iso(r.End), days = r.Days, status = r.Status, reason = r.Reason }),
                 balances = store.LeaveTypes.Where(t => store.Eligible(u, t)).Select(t =>
                 {
@@ -238,7 +238,7 @@ namespace TimeServer
 
             app.MapGet("/api/remote", (HttpContext c) => Do(c, u => new
             {
-                remote = store.Requests.Where(r => r.Kind == "remote" && r.Email == u.Email).OrderByDescending(r => r.Id)
+                remote = store.Mine(u, "remote")
                     .Select(r => new { id = r.Id, kind = r.Type, start_date = Iso(r.Start), end_date = Iso(r.End), status = r.Status, reason = r.Reason }),
             }));
             app.MapPost("/api/remote", (HttpContext c, JsonElement b) => Do(c, u =>
@@ -256,7 +256,7 @@ namespace TimeServer
 
             app.MapGet("/api/regularize", (HttpContext c) => Do(c, u => new
             {
-                requests = store.Requests.Where(r => r.Kind == "regularize" && r.Email == u.Email).OrderByDescending(r => r.Id)
+                requests = store.Mine(u, "regularize")
                     .Select(r => new { id = r.Id, work_date = Iso(r.Start), requested_in = r.InAt, requested_out = r.OutAt, status = r.Status, reason = r.Reason }),
             }));
             app.MapPost("/api/regularize", (HttpContext c, JsonElement b) => Do(c, u =>
@@ -278,7 +278,7 @@ namespace TimeServer
 
             app.MapGet("/api/encashments", (HttpContext c) => Do(c, u => new
             {
-                encashments = store.Requests.Where(r => r.Kind == "encash" && r.Email == u.Email).OrderByDescending(r => r.Id)
+                encashments = store.Mine(u, "encash")
                     .Select(r => new { id = r.Id, leave_type = r.Type, days = r.Days, status = r.Status }),
             }));
             app.MapPost("/api/encashments", (HttpContext c, JsonElement b) => Do(c, u =>
@@ -387,7 +387,7 @@ namespace TimeServer
             app.MapGet("/api/approvals", (HttpContext c) => Do(c, _ =>
             {
                 IEnumerable<Dictionary<string, object?>> Pending(string kind, Func<RequestRow, (string, object?)[]> fields) =>
-                    store.Requests.Where(r => r.Kind == kind && r.Status == (kind == "timesheet" ? "submitted" : "pending")).Select(r =>
+                    store.Requests.Where(r => r.Kind == kind && Store.Pending(r)).Select(r =>
                     {
                         var d = new Dictionary<string, object?> { ["id"] = r.Id, ["employee_name"] = NameOf(r.Email), ["email"] = r.Email };
                         foreach (var (k, v) in fields(r)) d[k] = v;
@@ -416,7 +416,7 @@ namespace TimeServer
                 app.MapPost($"/api/{route}/{(approve ? "approve" : "reject")}", (HttpContext c, JsonElement b) => Do(c, _ =>
                 {
                     var r = store.Requests.FirstOrDefault(r => r.Kind == kind && r.Id == (long)b.Num("id")) ?? throw new ApiError(404, "No such request.");
-                    if (r.Status != (kind == "timesheet" ? "submitted" : "pending")) throw new ApiError(400, $"This request is already {r.Status}.");
+                    if (!Pending(r)) throw new ApiError(400, $"This request is already {r.Status}.");
                     r.Status = approve ? "approved" : "rejected";
                     if (approve && kind == "regularize")
                         store.Punches.Add(new PunchRow

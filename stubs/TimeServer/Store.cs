@@ -156,6 +156,13 @@ public sealed class Store
         LeaveTypes.FirstOrDefault(t => t.Name == name && Eligible(u, t))
             ?? throw new ApiError(400, $"{name} is not available to you.");
 
+    /// <summary>The user's requests of one kind, newest first.</summary>
+    public IEnumerable<RequestRow> Mine(User u, string kind) =>
+        Requests.Where(r => r.Kind == kind && r.Email == u.Email).OrderByDescending(r => r.Id);
+
+    /// <summary>Waiting for a decision: a submitted timesheet, or any other request still pending.</summary>
+    public static bool Pending(RequestRow r) => r.Status == (r.Kind == "timesheet" ? "submitted" : "pending");
+
     public bool OnLeave(User u, DateOnly d) =>
         Requests.Any(r => r.Kind == "leave" && r.Status == "approved" && r.Email == u.Email && r.Start <= d && d <= r.End);
 
