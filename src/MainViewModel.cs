@@ -1159,8 +1159,10 @@ public sealed class MainViewModel : ObservableObject
             // rather than spinning on every retry step or showing an endless error.
             _api.ClearSession();
             // Clearing SignedIn brings the login screen back through ShowLogin. A session that has
-            // expired is dropped instead of being retried by each later refresh.
+            // expired is dropped instead of being retried by each later refresh. Projects is
+            // cleared, as on sign-out, so the next sign-in reloads them.
             SignedIn = false;
+            Projects.Clear();
             Error = se.Message;
         }
         catch (Exception e)
