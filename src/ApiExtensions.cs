@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Net.Http;
 using System.Text.Json;
 
 namespace PridaLia.Desktop;
@@ -7,12 +6,9 @@ namespace PridaLia.Desktop;
 /// <summary>The server no longer knows the session; the user has to sign in again.</summary>
 public sealed class SessionExpiredException(string message) : Exception(message);
 
-/// <summary>Tolerant readers for the server's JSON and responses.</summary>
+/// <summary>Tolerant readers for the server's JSON.</summary>
 public static class ApiExtensions
 {
-    /// <summary>True for a 2xx status.</summary>
-    public static bool IsSuccessful(this HttpResponseMessage resp) => (int)resp.StatusCode is >= 200 and <= 299;
-
     private static bool TryProp(JsonElement e, string name, out JsonElement v)
     {
         v = default;

@@ -782,7 +782,7 @@ public sealed class TimeApiClient
         using var req = new HttpRequestMessage(HttpMethod.Get, path);
         using HttpResponseMessage resp = await _http.SendAsync(req);
         string body = await resp.Content.ReadAsStringAsync();
-        if (!resp.IsSuccessful())
+        if (!resp.IsSuccessStatusCode)
         {
             if (resp.StatusCode == HttpStatusCode.Unauthorized) ClearSession();
             throw new HttpRequestException(ParseError((int)resp.StatusCode, body));
@@ -811,7 +811,7 @@ public sealed class TimeApiClient
         using HttpResponseMessage resp = await _http.SendAsync(req);
         string content = await resp.Content.ReadAsStringAsync();
 
-        if (!resp.IsSuccessful())
+        if (!resp.IsSuccessStatusCode)
         {
             // Expiring the cookies here makes HasSession false for every caller once the server
             // rejects the session.
