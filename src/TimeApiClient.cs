@@ -334,10 +334,10 @@ public sealed class TimeApiClient
         {
             foreach (JsonElement e in arr.EnumerateArray())
             {
-                string dn = e.Str("name", "");
+                string name = e.Str("name", "");
                 // The email stands in for a missing name, and it may be empty too.
-                if (dn.Length == 0) dn = e.Str("email", "");
-                list.Add(new EmpRef(dn, e.Str("email", "")));
+                if (name.Length == 0) name = e.Str("email", "");
+                list.Add(new EmpRef(name, e.Str("email", "")));
             }
         }
         return list;
@@ -427,7 +427,7 @@ public sealed class TimeApiClient
             var d = new DateOnly(first.Year, first.Month, day);
             // DayOfWeek counts from Sunday as 0, but the API counts from Monday as 0. Sunday (0)
             // becomes 6, Monday (1) becomes 0 and Saturday (6) becomes 5.
-            if (weekOff.Contains((int)d.DayOfWeek == 0 ? 6 : (int)d.DayOfWeek - 1)) holOff.Add(day);
+            if (weekOff.Contains(d.DayOfWeek == DayOfWeek.Sunday ? 6 : (int)d.DayOfWeek - 1)) holOff.Add(day);
         }
         // Holiday keys are dates, and only the ones in this month count.
         if (root.TryGetProperty("holidays", out JsonElement hol) && hol.ValueKind == JsonValueKind.Object)
@@ -721,8 +721,8 @@ public sealed class TimeApiClient
         var list = new List<RemoteRequest>();
         JsonElement root = doc.RootElement;
         // "remote" is preferred, then "requests". When both are missing, the list is empty.
-        JsonElement arr = root.TryGetProperty("remote", out JsonElement ek) && ek.ValueKind == JsonValueKind.Array
-            ? ek
+        JsonElement arr = root.TryGetProperty("remote", out JsonElement rm) && rm.ValueKind == JsonValueKind.Array
+            ? rm
             : root.TryGetProperty("requests", out JsonElement rq) && rq.ValueKind == JsonValueKind.Array ? rq : default;
         if (arr.ValueKind == JsonValueKind.Array)
         {
@@ -762,8 +762,8 @@ public sealed class TimeApiClient
         var list = new List<EncashmentRequest>();
         JsonElement root = doc.RootElement;
         // "encashments" is preferred, then "requests". When both are missing, the list is empty.
-        JsonElement arr = root.TryGetProperty("encashments", out JsonElement e2) && e2.ValueKind == JsonValueKind.Array
-            ? e2
+        JsonElement arr = root.TryGetProperty("encashments", out JsonElement enc) && enc.ValueKind == JsonValueKind.Array
+            ? enc
             : root.TryGetProperty("requests", out JsonElement rq) && rq.ValueKind == JsonValueKind.Array ? rq : default;
         if (arr.ValueKind == JsonValueKind.Array)
             foreach (JsonElement e in arr.EnumerateArray())
