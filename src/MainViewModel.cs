@@ -486,7 +486,7 @@ public sealed class MainViewModel : ObservableObject
             case Tab.Reports: _ = RefreshReportsAsync(); break;
             case Tab.Roster: _ = RefreshRosterAsync(); break;
             case Tab.Team: _ = RefreshTeamAsync(); break;
-            default: _ = Task.CompletedTask; break;
+            default: break;
         }
     }
 
